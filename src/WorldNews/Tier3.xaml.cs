@@ -5,20 +5,15 @@ using System.Windows.Controls;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
-using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.IO.IsolatedStorage;
-using System.Windows.Threading;
 using Microsoft.Phone.Marketplace;
 using Microsoft.Phone.Tasks;
 using System.Xml.Linq;
 using Microsoft.Advertising.Mobile.UI;
-using System.Windows.Resources;
 using System.Resources;
 using System.Reflection;
-using Microsoft.Phone.Net.NetworkInformation;
 
 namespace WorldNews
 {
