@@ -1,7 +1,12 @@
 // Stand-in for Silverlight for Windows Phone (System.Windows): only what WorldNews uses.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Windows.Controls;
 using System.Windows.Input;
+using System.Xml.Linq;
 
 namespace System.Windows
 {
@@ -129,8 +134,88 @@ namespace System.Windows
             Resources["PhoneDarkThemeVisibility"] = DarkTheme ? Visibility.Visible : Visibility.Collapsed;
         }
 
+        // Builds the tree of the XAML at "/Assembly;component/Name.xaml", embedded in the component's assembly as
+        // "/Name.xaml"; its root element is the component itself
         public static void LoadComponent(object component, Uri resourceLocator)
         {
+            string path = resourceLocator.OriginalString.Substring(resourceLocator.OriginalString.IndexOf(";component") + 10);
+            XDocument xaml;
+            using (Stream stream = component.GetType().Assembly.GetManifestResourceStream(path))
+            {
+                xaml = XDocument.Load(stream);
+            }
+            Build(xaml.Root, component, component as FrameworkElement);
+        }
+
+        static readonly XNamespace XamlNamespace = "http://schemas.microsoft.com/winfx/2006/xaml";
+
+        static void Build(XElement element, object target, FrameworkElement root)
+        {
+            foreach (XAttribute attribute in element.Attributes())
+            {
+                if (attribute.Name == XamlNamespace + "Name")
+                {
+                    root.Names[attribute.Value] = target;
+                }
+                else if (!attribute.IsNamespaceDeclaration && attribute.Name.Namespace == XNamespace.None && !attribute.Value.StartsWith("{"))
+                {
+                    SetProperty(target, attribute.Name.LocalName, attribute.Value);
+                }
+            }
+            foreach (XElement child in element.Elements())
+            {
+                // Property elements (Application.Resources and the like) are passed over
+                if (child.Name.LocalName.Contains("."))
+                {
+                    continue;
+                }
+                string ns = child.Name.NamespaceName.StartsWith("clr-namespace:") ? child.Name.NamespaceName.Substring(14).Split(';')[0] : null;
+                Assembly phone = typeof(Application).Assembly;
+                Type type = ns != null ? phone.GetType(ns + "." + child.Name.LocalName) : phone.GetType("System.Windows.Controls." + child.Name.LocalName) ?? phone.GetType("System.Windows." + child.Name.LocalName);
+                object created = Activator.CreateInstance(type);
+                Build(child, created, root);
+                if (target is Panel)
+                {
+                    ((Panel)target).Children.Add((UIElement)created);
+                }
+                else
+                {
+                    ((ContentControl)target).Content = created;
+                }
+            }
+        }
+
+        // Sets the attributes that there is a property for; the rest is passed over
+        static void SetProperty(object target, string name, string value)
+        {
+            PropertyInfo property = target.GetType().GetProperty(name);
+            if (property == null || property.GetSetMethod() == null)
+            {
+                return;
+            }
+            Type type = property.PropertyType;
+            if (type == typeof(string) || type == typeof(object))
+            {
+                property.SetValue(target, value);
+            }
+            else if (type == typeof(double))
+            {
+                property.SetValue(target, double.Parse(value, CultureInfo.InvariantCulture));
+            }
+            else if (type.IsEnum)
+            {
+                property.SetValue(target, Enum.Parse(type, value));
+            }
+            else if (type == typeof(Thickness))
+            {
+                string[] sides = value.Split(',');
+                double[] lengths = new double[sides.Length];
+                for (int i = 0; i < sides.Length; i++)
+                {
+                    lengths[i] = double.Parse(sides[i], CultureInfo.InvariantCulture);
+                }
+                property.SetValue(target, lengths.Length == 4 ? new Thickness(lengths[0], lengths[1], lengths[2], lengths[3]) : new Thickness(lengths[0]));
+            }
         }
     }
 }
