@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 
 namespace System.Windows.Controls
 {
@@ -80,11 +81,37 @@ namespace System.Windows.Controls
         public TextWrapping TextWrapping { get; set; }
     }
 
+    // The only layout here: an Image takes its picture's pixel size once the picture is opened
     public class Image : FrameworkElement
     {
-        public ImageSource Source { get; set; }
+        ImageSource source;
 
         public event EventHandler<RoutedEventArgs> ImageOpened;
+
+        public ImageSource Source
+        {
+            get { return source; }
+            set
+            {
+                source = value;
+                BitmapImage bitmap = value as BitmapImage;
+                if (bitmap != null)
+                {
+                    bitmap.Opened += delegate { Open(bitmap); };
+                }
+            }
+        }
+
+        void Open(BitmapImage bitmap)
+        {
+            ActualWidth = bitmap.PixelWidth;
+            ActualHeight = bitmap.PixelHeight;
+            if (ImageOpened != null)
+            {
+                ImageOpened(this, new RoutedEventArgs());
+            }
+            OnSizeChanged();
+        }
     }
 
     // A list whose selection raises SelectionChanged when it changes, as Silverlight's Selector does

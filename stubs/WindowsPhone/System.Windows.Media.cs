@@ -1,5 +1,7 @@
 // Stand-in for Silverlight for Windows Phone (System.Windows.Media, .Imaging, .Shapes, .Input): only what WorldNews uses.
 using System;
+using System.Buffers.Binary;
+using System.Net;
 using System.Windows.Media;
 
 namespace System.Windows.Media
@@ -84,13 +86,37 @@ namespace System.Windows.Media
 
 namespace System.Windows.Media.Imaging
 {
+    // Fetches its picture through WebClient, so that the proxy setting applies, and takes the PNG's pixel size
     public class BitmapImage : ImageSource
     {
         public Uri UriSource { get; set; }
+        public int PixelWidth { get; private set; }
+        public int PixelHeight { get; private set; }
+
+        // Raised for the Images that show it once it has its size
+        internal event EventHandler Opened;
 
         public BitmapImage(Uri uriSource)
         {
             UriSource = uriSource;
+            WebClient client = new WebClient();
+            client.DownloadDataCompleted += Downloaded;
+            client.DownloadDataAsync(uriSource);
+        }
+
+        void Downloaded(object sender, DownloadDataCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                return;
+            }
+            // The PNG's header chunk holds its width and height, big-endian, from byte 16
+            PixelWidth = BinaryPrimitives.ReadInt32BigEndian(e.Result.AsSpan(16, 4));
+            PixelHeight = BinaryPrimitives.ReadInt32BigEndian(e.Result.AsSpan(20, 4));
+            if (Opened != null)
+            {
+                Opened(this, EventArgs.Empty);
+            }
         }
     }
 }
