@@ -2,6 +2,7 @@
 // typed touches, one a line, runs the UI thread until it is idle after each, and prints the screen.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
@@ -205,7 +206,7 @@ namespace Emulator
         }
 
         // The visible elements that hold no others, in order: a pivot's shown page only
-        static System.Collections.Generic.IEnumerable<UIElement> Leaves(object element)
+        static IEnumerable<UIElement> Leaves(object element)
         {
             if (element is UIElement && ((UIElement)element).Visibility == Visibility.Collapsed)
             {

@@ -10,7 +10,7 @@ namespace System.Windows.Media
     {
         public byte A, R, G, B;
 
-        public static Color FromArgb(byte a, byte r, byte g, byte b)
+        internal static Color FromArgb(byte a, byte r, byte g, byte b)
         {
             Color c = new Color();
             c.A = a;

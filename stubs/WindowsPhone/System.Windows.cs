@@ -18,7 +18,7 @@ namespace System.Windows
 
     public enum VerticalAlignment { Top, Center, Bottom, Stretch }
 
-    public enum MessageBoxResult { None, OK, Cancel }
+    public enum MessageBoxResult { OK }
 
     public struct Thickness
     {
