@@ -136,9 +136,13 @@ namespace Emulator
                     {
                         screen.AppendLine("ad: " + (element.Visibility == Visibility.Visible ? "shown" : "hidden"));
                     }
-                    else if (Describe(element) != "")
+                    else
                     {
-                        screen.AppendLine("  " + Describe(element));
+                        string shown = Describe(element);
+                        if (shown != "")
+                        {
+                            screen.AppendLine("  " + shown);
+                        }
                     }
                 }
                 if (page.ApplicationBar != null)

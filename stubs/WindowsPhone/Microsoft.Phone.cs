@@ -2,13 +2,11 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
-using System.Xml.Linq;
 using Microsoft.Phone.Shell;
 
 namespace Microsoft.Phone.Controls
@@ -65,12 +63,7 @@ namespace Microsoft.Phone.Controls
         {
             string[] parts = source.OriginalString.Split('?');
             Assembly app = Application.Current.GetType().Assembly;
-            XDocument xaml;
-            using (Stream stream = app.GetManifestResourceStream(parts[0]))
-            {
-                xaml = XDocument.Load(stream);
-            }
-            string pageClass = xaml.Root.Attribute(XName.Get("Class", "http://schemas.microsoft.com/winfx/2006/xaml")).Value;
+            string pageClass = Application.ReadXaml(app, parts[0]).Root.Attribute(Application.XamlNamespace + "Class").Value;
             PhoneApplicationPage page = (PhoneApplicationPage)Activator.CreateInstance(app.GetType(pageClass));
 
             Dictionary<string, string> query = new Dictionary<string, string>();

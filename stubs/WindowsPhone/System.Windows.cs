@@ -139,15 +139,19 @@ namespace System.Windows
         public static void LoadComponent(object component, Uri resourceLocator)
         {
             string path = resourceLocator.OriginalString.Substring(resourceLocator.OriginalString.IndexOf(";component") + 10);
-            XDocument xaml;
-            using (Stream stream = component.GetType().Assembly.GetManifestResourceStream(path))
-            {
-                xaml = XDocument.Load(stream);
-            }
-            Build(xaml.Root, component, component as FrameworkElement);
+            Build(ReadXaml(component.GetType().Assembly, path).Root, component, component as FrameworkElement);
         }
 
-        static readonly XNamespace XamlNamespace = "http://schemas.microsoft.com/winfx/2006/xaml";
+        internal static readonly XNamespace XamlNamespace = "http://schemas.microsoft.com/winfx/2006/xaml";
+
+        // The XAML embedded in the assembly under its root path, "/Name.xaml"
+        internal static XDocument ReadXaml(Assembly assembly, string path)
+        {
+            using (Stream stream = assembly.GetManifestResourceStream(path))
+            {
+                return XDocument.Load(stream);
+            }
+        }
 
         static void Build(XElement element, object target, FrameworkElement root)
         {
