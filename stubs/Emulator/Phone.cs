@@ -24,6 +24,8 @@ namespace Emulator
         // Some pages retry for ever while the site fails
         static readonly TimeSpan Cap = TimeSpan.FromSeconds(10);
 
+        const string Touches = "touches: swipe N, tap N, tap N <, tap N >, appbar N, doubletap, back, quit\n";
+
         readonly UIThread ui = new UIThread();
         WorldNews.App app;
         bool closed;
@@ -59,23 +61,41 @@ namespace Emulator
             return Run();
         }
 
-        // swipe N, tap N, tap N <, tap N >, appbar N, doubletap, back, quit
+        // swipe N, tap N, tap N <, tap N >, appbar N, doubletap, back, quit; a touch that the shown page can't take
+        // changes nothing
         public string Touch(string line)
         {
             string[] words = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             PhoneApplicationPage page = (PhoneApplicationPage)app.RootFrame.Content;
             Pivot pivot = ((Panel)page.Content).Children.OfType<Pivot>().FirstOrDefault();
-            int n = words.Length > 1 ? int.Parse(words[1]) : 0;
+            ListBox list = pivot == null ? null : ShownContent(pivot) as ListBox;
+            int n;
+            if (words.Length < 2 || !int.TryParse(words[1], out n))
+            {
+                n = -1;
+            }
             switch (words.Length > 0 ? words[0] : "")
             {
                 case "swipe":
+                    if (!Holds(pivot == null ? null : pivot.Items, n))
+                    {
+                        return Touches;
+                    }
                     pivot.SelectedIndex = n;
                     break;
                 case "tap":
-                    ListBox list = (ListBox)ShownContent(pivot);
+                    if (!Holds(list == null ? null : list.Items, n))
+                    {
+                        return Touches;
+                    }
                     if (words.Length > 2)
                     {
-                        ((StackPanel)list.Items[n]).Children.OfType<Button>().First(b => (string)b.Content == words[2]).OnClick();
+                        Button button = Leaves(list.Items[n]).OfType<Button>().FirstOrDefault(b => (string)b.Content == words[2]);
+                        if (button == null)
+                        {
+                            return Touches;
+                        }
+                        button.OnClick();
                     }
                     else if (list.SelectionMode == SelectionMode.Multiple && list.SelectedItems.Contains(list.Items[n]))
                     {
@@ -91,10 +111,19 @@ namespace Emulator
                     }
                     break;
                 case "appbar":
+                    if (!Holds(page.ApplicationBar == null ? null : page.ApplicationBar.Buttons, n))
+                    {
+                        return Touches;
+                    }
                     ((ApplicationBarIconButton)page.ApplicationBar.Buttons[n]).OnClick();
                     break;
                 case "doubletap":
-                    Leaves(page).OfType<Image>().First().OnDoubleTap();
+                    Image picture = Leaves(page).OfType<Image>().FirstOrDefault();
+                    if (picture == null)
+                    {
+                        return Touches;
+                    }
+                    picture.OnDoubleTap();
                     break;
                 case "back":
                     app.RootFrame.GoBack();
@@ -103,9 +132,15 @@ namespace Emulator
                     closed = true;
                     break;
                 default:
-                    return "touches: swipe N, tap N, tap N <, tap N >, appbar N, doubletap, back, quit\n";
+                    return Touches;
             }
             return Run();
+        }
+
+        // Whether items has an item n
+        static bool Holds(IList items, int n)
+        {
+            return items != null && n >= 0 && n < items.Count;
         }
 
         string Run()
