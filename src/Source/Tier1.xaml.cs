@@ -15,6 +15,9 @@ namespace WorldNews
 {
     public partial class Tier1 : PhoneApplicationPage
     {
+        // How often the region's page has been asked again
+        int Retries = 0;
+
         public Tier1()
         {
             try
@@ -107,6 +110,13 @@ namespace WorldNews
                 string Result = (e.Error != null) ? "" : HttpUtility.HtmlDecode(e.Result);
                 if ((e.Error != null) || (Result.IndexOf("<option value=\"") == -1))
                 {
+                    // Give up after five more tries, and remove the progress bar
+                    if (++Retries > 5)
+                    {
+                        LayoutRoot.Children.Remove(LayoutRoot.Children[LayoutRoot.Children.Count - 1]);
+                        return;
+                    }
+
                     // Get the application settings
                     IsolatedStorageSettings appSettings = IsolatedStorageSettings.ApplicationSettings;
 
@@ -388,6 +398,7 @@ namespace WorldNews
                             }
                         }
                     }
+                    LocalPivot = null;
                 }
             }
             catch (Exception ex)

@@ -19,6 +19,9 @@ namespace WorldNews
 {
     public partial class Tier3 : PhoneApplicationPage
     {
+        // How often the shown article has been asked again
+        int Retries = 0;
+
         // Constructor
         public Tier3()
         {
@@ -178,6 +181,7 @@ namespace WorldNews
                     LocalPivot.SelectionChanged += new SelectionChangedEventHandler(LocalPivot_SelectionChanged);
 
                     //DOWNLOAD SEQUENCE
+                    Retries = 0;
                     string CurrentRegionLink = IsolatedStore["CurrentRegionLink"].ToString();
                     string CurrentRegionWebsite = CurrentRegionLink.Substring(0, CurrentRegionLink.IndexOf("/",7));
                     string CurrentRegionWebsite2 = CurrentRegionLink.Substring(CurrentRegionLink.IndexOf("/", 7));
@@ -211,6 +215,12 @@ namespace WorldNews
                     return;//BREAK
                 if (e.Error != null)
                 {
+                    //GIVE UP AFTER 5 RETRIES
+                    if (++Retries > 5)
+                    {
+                        tcp.Children.Clear();
+                        return;
+                    }
                     string CurrentRegionLink = IsolatedStore["CurrentRegionLink"].ToString();
                     string CurrentRegionWebsite = CurrentRegionLink.Substring(0, CurrentRegionLink.IndexOf("/",7));
                     string CurrentRegionWebsite2 = CurrentRegionLink.Substring(CurrentRegionLink.IndexOf("/", 7));
@@ -246,6 +256,11 @@ namespace WorldNews
                         iex = NewsBody.IndexOf("<div class=\"yom-mod yom-art-content \">");
                     if (iex == -1)
                      {
+                         if (++Retries > 5)
+                         {
+                             tcp.Children.Clear();
+                             return;
+                         }
                          string CurrentRegionLink = IsolatedStore["CurrentRegionLink"].ToString();
                          string CurrentRegionWebsite = CurrentRegionLink.Substring(0, CurrentRegionLink.IndexOf("/", 7));
                          string CurrentRegionWebsite2 = CurrentRegionLink.Substring(CurrentRegionLink.IndexOf("/", 7));

@@ -27,6 +27,9 @@ namespace WorldNews.Tests
             Assert.Contains("pivot:  | [2] | \n  0: Lighthouse keeper retires after 40 years {28 #FFFFFFFF}\n", phone.Touch("swipe 2"));
             Assert.Contains("pivot:  | [3] | \n  0: Summit ends without a deal {28 #FFFFFFFF}\n  1: AFP {28 #FF808080}\n", phone.Touch("swipe 2"));
             Assert.Contains("pivot:  | [2] | \n  0: Lighthouse keeper", phone.Touch("swipe 0"));
+
+            // Out of reach, the article is asked for a few times only, and its progress bar goes
+            Assert.Contains("pivot:  | [3] | \nad: shown\n", TestSite.Offline(phone, "swipe 2"));
         }
 
         [Fact]

@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Net;
@@ -16,12 +18,36 @@ namespace WorldNews.Tests
 
         static Site StartSite()
         {
+            int port = FreePort();
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
+            return new Site(port, TextWriter.Synchronized(Log));
+        }
+
+        static int FreePort()
+        {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
-            return new Site(port, TextWriter.Synchronized(Log));
+            return port;
+        }
+
+        // The screen after the touch with the site out of reach: the app must give up well before the emulator's cap
+        public static string Offline(Phone phone, string touch)
+        {
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + FreePort());
+            try
+            {
+                Stopwatch watch = Stopwatch.StartNew();
+                string screen = phone.Touch(touch);
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), "still asking after " + watch.Elapsed);
+                return screen;
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+            }
         }
 
         // The app started afresh against the site
@@ -59,6 +85,12 @@ namespace WorldNews.Tests
                 phone.Touch("tap 26"));
             Assert.Contains("  0: Sports {60 #FFFFFFFF}\nad", phone.Touch("swipe 1"));
             Assert.Equal("http://news.yahoo.com/world/africa/archive/", Settings["CacheURL-0-1"]);
+
+            // Out of reach, it gives up after a few tries and takes its progress bar away
+            phone.Touch("back");
+            string screen = TestSite.Offline(phone, "tap 26");
+            Assert.Contains("== Tier1 ==\ntitle: United States\npivot: \nad: shown\n", screen);
+            Assert.DoesNotContain("loading", screen);
         }
 
         [Fact]
@@ -91,6 +123,10 @@ namespace WorldNews.Tests
             screen = phone.Touch("swipe 0");
             Assert.Contains("title: 3 United States News\npivot: [World] | Africa | Europe\n  0: 1. {28 #FFFFFFFF} Floods reach the delta", screen);
             Assert.Contains("  2: 3. {28 #FFFFFFFF} Summit ends without a deal {28 #FFFFFFFF}\nad", screen);
+
+            // Out of reach, the archive pages are asked for a few times only
+            phone.Touch("back");
+            Assert.Contains("title: News List\npivot: World | [Africa] | Europe\nad", TestSite.Offline(phone, "tap 1"));
         }
 
         [Fact]

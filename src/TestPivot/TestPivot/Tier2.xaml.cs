@@ -20,6 +20,9 @@ namespace WorldNews
 {
     public partial class Tier2 : PhoneApplicationPage
     {
+        // How often the archive page being loaded has been asked again
+        int Retries = 0;
+
         public Tier2()
         {
             try
@@ -282,6 +285,7 @@ namespace WorldNews
                     NewsFetcher.DownloadStringAsync(new Uri(m_strFilePath));
                     NewsFetcher.BaseAddress = m_strFilePath;
                     NewsFetcher.DownloadStringCompleted += new DownloadStringCompletedEventHandler(NewsFetcher_DownloadStringCompleted);
+                    Retries = 0;
 
                     if (settings.Contains("CacheNews-0"))
                     {
@@ -321,6 +325,10 @@ namespace WorldNews
                 }
                 if (e.Error != null)
                 {
+                    if (++Retries > 5)
+                    {
+                        return;
+                    }
                     string BaseAddress = ((WebClient)sender).BaseAddress;
                     WebClient NewsFetcher = new WebClient();
                     NewsFetcher.DownloadStringAsync(new Uri(BaseAddress));
@@ -362,6 +370,10 @@ namespace WorldNews
 
                     if (v_xml.IndexOf("</cite><p>") == -1 || Start == -1 || End == -1)
                     {
+                        if (++Retries > 5)
+                        {
+                            return;
+                        }
                         string BaseAddress = ((WebClient)sender).BaseAddress;
                         WebClient NewsFetcher = new WebClient();
                         NewsFetcher.DownloadStringAsync(new Uri(BaseAddress));
@@ -375,6 +387,7 @@ namespace WorldNews
                     else
                     {
                         ParsePage(v_xml, intChild);
+                        Retries = 0;
 
                         string BaseAddress = ((WebClient)sender).BaseAddress;
                         string s_filenumber = BaseAddress.Substring(BaseAddress.LastIndexOf("/") + 1, BaseAddress.LastIndexOf(".html") - BaseAddress.LastIndexOf("/") - 1);
