@@ -20,8 +20,8 @@ namespace WorldNews
 {
     public partial class Tier2 : PhoneApplicationPage
     {
-        // How often the archive page being loaded has been asked again
-        int Retries = 0;
+        // The chain of archive pages being loaded, and how often its current page has been asked again
+        int Chain = 0, Retries = 0;
 
         public Tier2()
         {
@@ -282,7 +282,7 @@ namespace WorldNews
                     string m_strFilePath = settings["CacheURL-" + i.ToString() + "-" + intChild.ToString()].ToString() + "1.html";
 
                     WebClient NewsFetcher = new WebClient();
-                    NewsFetcher.DownloadStringAsync(new Uri(m_strFilePath));
+                    NewsFetcher.DownloadStringAsync(new Uri(m_strFilePath), ++Chain);
                     NewsFetcher.BaseAddress = m_strFilePath;
                     NewsFetcher.DownloadStringCompleted += new DownloadStringCompletedEventHandler(NewsFetcher_DownloadStringCompleted);
                     Retries = 0;
@@ -319,7 +319,7 @@ namespace WorldNews
         {
             try
             {
-                if (LocalPivot == null)
+                if (LocalPivot == null || !Chain.Equals(e.UserState))
                 {
                     return;
                 }
@@ -331,7 +331,7 @@ namespace WorldNews
                     }
                     string BaseAddress = ((WebClient)sender).BaseAddress;
                     WebClient NewsFetcher = new WebClient();
-                    NewsFetcher.DownloadStringAsync(new Uri(BaseAddress));
+                    NewsFetcher.DownloadStringAsync(new Uri(BaseAddress), Chain);
                     NewsFetcher.BaseAddress = BaseAddress;
                     NewsFetcher.DownloadStringCompleted += new DownloadStringCompletedEventHandler(NewsFetcher_DownloadStringCompleted);
                 }
@@ -376,7 +376,7 @@ namespace WorldNews
                         }
                         string BaseAddress = ((WebClient)sender).BaseAddress;
                         WebClient NewsFetcher = new WebClient();
-                        NewsFetcher.DownloadStringAsync(new Uri(BaseAddress));
+                        NewsFetcher.DownloadStringAsync(new Uri(BaseAddress), Chain);
                         NewsFetcher.BaseAddress = BaseAddress;
                         NewsFetcher.DownloadStringCompleted += new DownloadStringCompletedEventHandler(NewsFetcher_DownloadStringCompleted);
                     }
@@ -395,7 +395,7 @@ namespace WorldNews
                         string m_strFilePath = BaseAddress.Substring(0, BaseAddress.LastIndexOf("/") + 1) + s_filenumber + ".html";
 
                         WebClient NewsFetcher = new WebClient();
-                        NewsFetcher.DownloadStringAsync(new Uri(m_strFilePath));
+                        NewsFetcher.DownloadStringAsync(new Uri(m_strFilePath), Chain);
                         NewsFetcher.BaseAddress = m_strFilePath;
                         NewsFetcher.DownloadStringCompleted += new DownloadStringCompletedEventHandler(NewsFetcher_DownloadStringCompleted);
                     }
