@@ -231,7 +231,7 @@ namespace WorldNews
                 }
                 else
                 {
-                    string NewsBody=HttpUtility.HtmlDecode(e.Result);
+                    string NewsBody=e.Result;
                     NewsBody = NewsBody.Replace("<br>", "\n\n");
                     NewsBody = NewsBody.Replace("<p>", "");
                     NewsBody = NewsBody.Replace("</p>", "\n\n");
@@ -245,7 +245,7 @@ namespace WorldNews
                         if (ibybegin != -1 && ibyend != -1)
                         {
                             ibybegin += 1;
-                            by = NewsBody.Substring(ibybegin, ibyend - ibybegin);
+                            by = HttpUtility.HtmlDecode(NewsBody.Substring(ibybegin, ibyend - ibybegin));
                         }
                     }
                     string body = "";
@@ -318,7 +318,7 @@ namespace WorldNews
                     while (iend != -1)
                     {
                         //ADD CONTENT
-                        body = body + NewsBody.Substring(ibegin + 1, iend - ibegin - 1);
+                        body = body + HttpUtility.HtmlDecode(NewsBody.Substring(ibegin + 1, iend - ibegin - 1));
                         //PREPARE FOR NEW SECTION LOOP
                         iex = iend + 1;
                         ibegin = NewsBody.IndexOf(">", iex);

@@ -386,7 +386,7 @@ namespace WorldNews
                     }
                     else
                     {
-                        ParsePage(v_xml, intChild);
+                        ParsePage(e.Result, intChild);
                         Retries = 0;
 
                         string BaseAddress = ((WebClient)sender).BaseAddress;
@@ -546,7 +546,7 @@ namespace WorldNews
                         {
                             break;
                         }
-                        string Title = PageContent.Substring(Start3 + 1, PageContent.IndexOf("</a></h4>", Start3) - Start3 - 1);
+                        string Title = System.Net.HttpUtility.HtmlDecode(PageContent.Substring(Start3 + 1, PageContent.IndexOf("</a></h4>", Start3) - Start3 - 1));
                         Title = Title.Replace("\n", "");
                         while (Title.IndexOf(" ") == 0)
                         {
@@ -558,7 +558,7 @@ namespace WorldNews
                         {
                             break;
                         }
-                        string Abstract = PageContent.Substring(Start3, End2 - Start3);
+                        string Abstract = System.Net.HttpUtility.HtmlDecode(PageContent.Substring(Start3, End2 - Start3));
                         Abstract = Abstract.Replace("\n", "");
                         while (Abstract.IndexOf(" ") == 0)
                         {
@@ -576,7 +576,7 @@ namespace WorldNews
                                 {
                                     break;
                                 }
-                                ImgUrl = PageContent.Substring(Start4, End3 - Start4);
+                                ImgUrl = System.Net.HttpUtility.HtmlDecode(PageContent.Substring(Start4, End3 - Start4));
                             }
                         }
                         Start4 = PageContent.LastIndexOf("<a href=\"", Start);
@@ -590,7 +590,7 @@ namespace WorldNews
                         {
                             break;
                         }
-                        string URL = PageContent.Substring(Start4, End - Start4);
+                        string URL = System.Net.HttpUtility.HtmlDecode(PageContent.Substring(Start4, End - Start4));
                         int _child = 0;
                         for (; settings.Contains("CacheNews-" + (_child).ToString()); _child++) ;
                         settings.Add("CacheNews-" + (_child).ToString(), "");
