@@ -21,7 +21,7 @@ namespace Emulator
 {
     public class Phone
     {
-        // Some pages retry for ever while the site fails
+        // The longest that a touch may run: a page that fails to load asks again a few times
         static readonly TimeSpan Cap = TimeSpan.FromSeconds(10);
 
         const string Touches = "touches: swipe N, tap N, tap N <, tap N >, appbar N, doubletap, back, quit\n";
