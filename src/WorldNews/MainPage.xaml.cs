@@ -26,17 +26,16 @@ namespace WorldNews
 
                 InitialSetting();
 
-                PhoneApplicationPage _page = this;
-                NavigationInTransition ba = new NavigationInTransition() {
+                NavigationInTransition navIn = new NavigationInTransition() {
                     Backward = new TurnstileTransition {Mode = TurnstileTransitionMode.BackwardIn},
                     Forward = new TurnstileTransition() { Mode = TurnstileTransitionMode.ForwardIn }
                 };
-                NavigationOutTransition baa = new NavigationOutTransition() {
+                NavigationOutTransition navOut = new NavigationOutTransition() {
                     Backward = new TurnstileTransition { Mode = TurnstileTransitionMode.BackwardOut },
                     Forward = new TurnstileTransition { Mode = TurnstileTransitionMode.ForwardOut }
                 };
-                TransitionService.SetNavigationInTransition(_page, ba);
-                TransitionService.SetNavigationOutTransition(_page, baa);
+                TransitionService.SetNavigationInTransition(this, navIn);
+                TransitionService.SetNavigationOutTransition(this, navOut);
 
                 LicenseInformation x_licence = new LicenseInformation();
                 if (!x_licence.IsTrial())
@@ -215,19 +214,18 @@ namespace WorldNews
 
                 StackPanel _sp = new StackPanel();
                 TextBlock _tb = new TextBlock();
-                TextBlock _tIconTextBlockb = new TextBlock();
+                TextBlock LinkTextBlock = new TextBlock();
                 TextBlock IconTextBlock = new TextBlock();
                 RegionList.Items.Add(_sp);
                 _sp.Orientation = Orientation.Vertical;
                 _sp.Children.Add(_tb);
-                _sp.Children.Add(_tIconTextBlockb);
+                _sp.Children.Add(LinkTextBlock);
                 _sp.Children.Add(IconTextBlock);
                 _tb.Text = RegionName;
                 _tb.Visibility = Visibility.Collapsed;
-                _tIconTextBlockb.Text = URLLink;
-                _tIconTextBlockb.Visibility = Visibility.Collapsed;
-                String s = rm.GetString(RegionName);
-                IconTextBlock.Text = s;
+                LinkTextBlock.Text = URLLink;
+                LinkTextBlock.Visibility = Visibility.Collapsed;
+                IconTextBlock.Text = rm.GetString(RegionName);
                 IconTextBlock.FontSize = Convert.ToInt32(settings["RegionFontSize"].ToString());
 
                 IconTextBlock.Padding = new Thickness(Convert.ToInt32(settings["GlobalPadding"].ToString()));
@@ -482,35 +480,33 @@ namespace WorldNews
 
                 TextBlock _tb = new TextBlock();
                 TextBlock IconTextBlock = new TextBlock();
-                Button DecButton = new Button();
                 Button IncButton = new Button();
+                Button DecButton = new Button();
                 _sp.Children.Add(_tb);
-                _sp.Children.Add(IncButton);
-                _sp.Children.Add(IconTextBlock);
                 _sp.Children.Add(DecButton);
+                _sp.Children.Add(IconTextBlock);
+                _sp.Children.Add(IncButton);
                 _tb.Text = ID;
                 _tb.Visibility = Visibility.Collapsed;
                 IconTextBlock.Foreground = new SolidColorBrush(StringToColor(settings[ID + "Color"].ToString()));
 
-                DecButton.Tag = _sp;
                 IncButton.Tag = _sp;
+                DecButton.Tag = _sp;
 
                 IconTextBlock.VerticalAlignment = VerticalAlignment.Center;
-                DecButton.VerticalAlignment = VerticalAlignment.Center;
                 IncButton.VerticalAlignment = VerticalAlignment.Center;
+                DecButton.VerticalAlignment = VerticalAlignment.Center;
 
-                String s = rm.GetString(ID);
-
-                IconTextBlock.Text = s;
+                IconTextBlock.Text = rm.GetString(ID);
                 IconTextBlock.FontSize = defaultFontSize;
                 IconTextBlock.Foreground = new SolidColorBrush(defaultColor);
                 
                 IconTextBlock.Padding = new Thickness(Convert.ToInt32(settings["GlobalPadding"].ToString()));
 
-                DecButton.Content = ">";
-                IncButton.Content = "<";
-                DecButton.Click += Large_Click;
-                IncButton.Click += Small_Click;
+                IncButton.Content = ">";
+                DecButton.Content = "<";
+                IncButton.Click += Large_Click;
+                DecButton.Click += Small_Click;
             }
             catch (Exception ex)
             {
@@ -526,7 +522,7 @@ namespace WorldNews
                 String key = ((TextBlock)((StackPanel)((Button)sender).Tag).Children[0]).Text;
                 int tempInt = (int)((TextBlock)((StackPanel)((Button)sender).Tag).Children[2]).FontSize;
                 if (tempInt > 12) { tempInt -= 2;  }
-                ((TextBlock)((StackPanel)((Button)sender).Tag).Children[2]).FontSize = (double)tempInt;
+                ((TextBlock)((StackPanel)((Button)sender).Tag).Children[2]).FontSize = tempInt;
                 settings[key + "FontSize"] = tempInt.ToString();
             }
             catch (Exception ex)
@@ -543,7 +539,7 @@ namespace WorldNews
                 String key = ((TextBlock)((StackPanel)((Button)sender).Tag).Children[0]).Text;
                 int tempInt = (int)((TextBlock)((StackPanel)((Button)sender).Tag).Children[2]).FontSize;
                 if (tempInt < 64) { tempInt += 2; }
-                ((TextBlock)((StackPanel)((Button)sender).Tag).Children[2]).FontSize = (double)tempInt;
+                ((TextBlock)((StackPanel)((Button)sender).Tag).Children[2]).FontSize = tempInt;
                 settings[key + "FontSize"] = tempInt.ToString();
             }
             catch (Exception ex)
@@ -669,8 +665,7 @@ namespace WorldNews
 
                 _tb.Text = RegionName;
                 _tb.Visibility = Visibility.Collapsed;
-                String s = rm.GetString(RegionName);
-                IconTextBlock.Text = s;
+                IconTextBlock.Text = rm.GetString(RegionName);
                 IconTextBlock.FontSize = Convert.ToInt32(settings["RegionFontSize"].ToString());
                 IconTextBlock.Padding = new Thickness(Convert.ToInt32(settings["GlobalPadding"].ToString()));
 
@@ -763,7 +758,7 @@ namespace WorldNews
         private void CrashMessage(String Class, String Function, Exception ex)
         {
             ResourceManager rm = new ResourceManager("WorldNews.AppResources", Assembly.GetExecutingAssembly());
-            MessageBoxResult result = MessageBox.Show(rm.GetString("CrashMessage"));
+            MessageBox.Show(rm.GetString("CrashMessage"));
             String message = Class+"\r\n"+Function+"\r\n"+ex.Message+"\r\n====\r\n";
             message = System.Net.HttpUtility.UrlEncode(message);
             WebClient CrashUpload = new WebClient();

@@ -18,8 +18,6 @@ namespace System.Windows
 
     public enum VerticalAlignment { Top, Center, Bottom, Stretch }
 
-    public enum MessageBoxResult { OK }
-
     public struct Thickness
     {
         public double Left, Top, Right, Bottom;
@@ -109,10 +107,9 @@ namespace System.Windows
         // What the phone showed, message boxes and launched tasks, for the host to show
         internal static readonly List<string> Shown = new List<string>();
 
-        public static MessageBoxResult Show(string messageBoxText)
+        public static void Show(string messageBoxText)
         {
             Shown.Add("message: " + messageBoxText);
-            return MessageBoxResult.OK;
         }
     }
 
