@@ -279,11 +279,11 @@ namespace WorldNews
 
                 if (fetched && settings.Contains("CacheURL-" + i.ToString() + "-" + intChild.ToString()))
                 {
-                    string m_strFilePath = settings["CacheURL-" + i.ToString() + "-" + intChild.ToString()].ToString() + "1.html";
+                    string PageURL = settings["CacheURL-" + i.ToString() + "-" + intChild.ToString()].ToString() + "1.html";
 
                     WebClient NewsFetcher = new WebClient();
-                    NewsFetcher.DownloadStringAsync(new Uri(m_strFilePath), ++Chain);
-                    NewsFetcher.BaseAddress = m_strFilePath;
+                    NewsFetcher.DownloadStringAsync(new Uri(PageURL), ++Chain);
+                    NewsFetcher.BaseAddress = PageURL;
                     NewsFetcher.DownloadStringCompleted += new DownloadStringCompletedEventHandler(NewsFetcher_DownloadStringCompleted);
                     Retries = 0;
 
@@ -358,17 +358,17 @@ namespace WorldNews
                         }
                     }
 
-                    string v_xml = System.Net.HttpUtility.HtmlDecode(e.Result);
+                    string DecodedPage = System.Net.HttpUtility.HtmlDecode(e.Result);
 
                     int Start = -1, End = -1;
 
-                    Start = v_xml.IndexOf("<link rel=\"canonical\" href=\"");
+                    Start = DecodedPage.IndexOf("<link rel=\"canonical\" href=\"");
                     if (Start != -1)
                     {
-                        End = v_xml.IndexOf(">", Start);
+                        End = DecodedPage.IndexOf(">", Start);
                     }
 
-                    if (v_xml.IndexOf("</cite><p>") == -1 || Start == -1 || End == -1)
+                    if (DecodedPage.IndexOf("</cite><p>") == -1 || Start == -1 || End == -1)
                     {
                         if (++Retries > 5)
                         {
@@ -380,7 +380,7 @@ namespace WorldNews
                         NewsFetcher.BaseAddress = BaseAddress;
                         NewsFetcher.DownloadStringCompleted += new DownloadStringCompletedEventHandler(NewsFetcher_DownloadStringCompleted);
                     }
-                    else if (!settings.Contains("CacheCurrentURL") || v_xml.Substring(Start, End - Start).IndexOf(settings["CacheCurrentURL"].ToString()) == -1)
+                    else if (!settings.Contains("CacheCurrentURL") || DecodedPage.Substring(Start, End - Start).IndexOf(settings["CacheCurrentURL"].ToString()) == -1)
                     {
                         return;
                     }
@@ -390,13 +390,13 @@ namespace WorldNews
                         Retries = 0;
 
                         string BaseAddress = ((WebClient)sender).BaseAddress;
-                        string s_filenumber = BaseAddress.Substring(BaseAddress.LastIndexOf("/") + 1, BaseAddress.LastIndexOf(".html") - BaseAddress.LastIndexOf("/") - 1);
-                        s_filenumber = (Convert.ToInt32(s_filenumber) + 1).ToString();
-                        string m_strFilePath = BaseAddress.Substring(0, BaseAddress.LastIndexOf("/") + 1) + s_filenumber + ".html";
+                        string PageNumber = BaseAddress.Substring(BaseAddress.LastIndexOf("/") + 1, BaseAddress.LastIndexOf(".html") - BaseAddress.LastIndexOf("/") - 1);
+                        PageNumber = (Convert.ToInt32(PageNumber) + 1).ToString();
+                        string PageURL = BaseAddress.Substring(0, BaseAddress.LastIndexOf("/") + 1) + PageNumber + ".html";
 
                         WebClient NewsFetcher = new WebClient();
-                        NewsFetcher.DownloadStringAsync(new Uri(m_strFilePath), Chain);
-                        NewsFetcher.BaseAddress = m_strFilePath;
+                        NewsFetcher.DownloadStringAsync(new Uri(PageURL), Chain);
+                        NewsFetcher.BaseAddress = PageURL;
                         NewsFetcher.DownloadStringCompleted += new DownloadStringCompletedEventHandler(NewsFetcher_DownloadStringCompleted);
                     }
                 }
@@ -413,8 +413,7 @@ namespace WorldNews
             {
                 IsolatedStorageSettings settings = IsolatedStorageSettings.ApplicationSettings;
 
-                int _child = 0;
-                _child = Convert.ToInt32(settings["CacheNewsStart"].ToString()) + ((LocalPivot.Items[Index] as PivotItem).Content as ListBox).Items.Count;
+                int _child = Convert.ToInt32(settings["CacheNewsStart"].ToString()) + ((LocalPivot.Items[Index] as PivotItem).Content as ListBox).Items.Count;
                 for (; _child < Convert.ToInt32(settings["CacheNewsStart"].ToString()) + 1000; _child++)
                 {
                     if (!settings.Contains("CacheNews-" + (_child).ToString()))
