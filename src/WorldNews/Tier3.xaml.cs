@@ -34,13 +34,12 @@ namespace WorldNews
                 NavigationOutTransition navigateOutTransition = new NavigationOutTransition();
                 navigateOutTransition.Backward = new TurnstileTransition { Mode = TurnstileTransitionMode.BackwardOut };
                 navigateOutTransition.Forward = new TurnstileTransition { Mode = TurnstileTransitionMode.ForwardOut };
-                PhoneApplicationPage page = this;
-                TransitionService.SetNavigationInTransition(page, navigateInTransition);
-                TransitionService.SetNavigationOutTransition(page, navigateOutTransition);
+                TransitionService.SetNavigationInTransition(this, navigateInTransition);
+                TransitionService.SetNavigationOutTransition(this, navigateOutTransition);
                 
                  ResourceManager resourceManager = new ResourceManager("WorldNews.AppResources",Assembly.GetExecutingAssembly());
                 IsolatedStorageSettings IsolatedStore = IsolatedStorageSettings.ApplicationSettings;
-                LocalPivot.Title = IsolatedStore[("CurrentCategory")].ToString();
+                LocalPivot.Title = IsolatedStore["CurrentCategory"].ToString();
                 LicenseInformation licenseInfo = new LicenseInformation();
                 if (!licenseInfo.IsTrial())
                 {
@@ -71,7 +70,6 @@ namespace WorldNews
                 int id= Convert.ToInt32(index)-1;
                 string CurrentRegionLink = IsolatedStore["CurrentRegionLink"].ToString();
                 string CurrentRegionWebsite = CurrentRegionLink.Substring(0, CurrentRegionLink.IndexOf("/", 7));
-                string CurrentRegionWebsite2 = CurrentRegionLink.Substring(CurrentRegionLink.IndexOf("/", 7));
                 string url = "http://www.facebook.com/sharer/sharer.php?u=" + HttpUtility.UrlEncode(CurrentRegionWebsite + "/" + IsolatedStore["CacheNewsURL-" + id.ToString()].ToString());
                 WebBrowserTask webBrowserTask = new WebBrowserTask();
 
@@ -184,7 +182,6 @@ namespace WorldNews
                     Retries = 0;
                     string CurrentRegionLink = IsolatedStore["CurrentRegionLink"].ToString();
                     string CurrentRegionWebsite = CurrentRegionLink.Substring(0, CurrentRegionLink.IndexOf("/",7));
-                    string CurrentRegionWebsite2 = CurrentRegionLink.Substring(CurrentRegionLink.IndexOf("/", 7));
                     WebClient NewsFetcher = new WebClient();
                     NewsFetcher.DownloadStringAsync(new Uri(CurrentRegionWebsite + "/" + IsolatedStore["CacheNewsURL-" + id.ToString()].ToString(),UriKind.Absolute));
                     NewsFetcher.BaseAddress = "http://news.example/" + id.ToString() + "/";//WORKAROUND
@@ -223,7 +220,6 @@ namespace WorldNews
                     }
                     string CurrentRegionLink = IsolatedStore["CurrentRegionLink"].ToString();
                     string CurrentRegionWebsite = CurrentRegionLink.Substring(0, CurrentRegionLink.IndexOf("/",7));
-                    string CurrentRegionWebsite2 = CurrentRegionLink.Substring(CurrentRegionLink.IndexOf("/", 7));
                     WebClient NewsFetcher = new WebClient();
                     NewsFetcher.DownloadStringAsync(new Uri(CurrentRegionWebsite + "/" + IsolatedStore["CacheNewsURL-" + id.ToString()].ToString(),UriKind.Absolute));
                     NewsFetcher.BaseAddress = ((WebClient)sender).BaseAddress;
@@ -263,7 +259,6 @@ namespace WorldNews
                          }
                          string CurrentRegionLink = IsolatedStore["CurrentRegionLink"].ToString();
                          string CurrentRegionWebsite = CurrentRegionLink.Substring(0, CurrentRegionLink.IndexOf("/", 7));
-                         string CurrentRegionWebsite2 = CurrentRegionLink.Substring(CurrentRegionLink.IndexOf("/", 7));
                          WebClient NewsFetcher = new WebClient();
                          NewsFetcher.DownloadStringAsync(new Uri(CurrentRegionWebsite + "/" + IsolatedStore["CacheNewsURL-" + id.ToString()].ToString(),UriKind.Absolute));
                          NewsFetcher.BaseAddress = ((WebClient)sender).BaseAddress;
@@ -277,7 +272,6 @@ namespace WorldNews
                     {
                         string CurrentRegionLink = IsolatedStore["CurrentRegionLink"].ToString();
                         string CurrentRegionWebsite = CurrentRegionLink.Substring(0, CurrentRegionLink.IndexOf("/", 7));
-                        string CurrentRegionWebsite2 = CurrentRegionLink.Substring(CurrentRegionLink.IndexOf("/", 7));
                         WebClient NewsFetcher = new WebClient();
                         NewsFetcher.DownloadStringAsync(new Uri(CurrentRegionWebsite + "/" + IsolatedStore["CacheNewsURL-" + id.ToString()].ToString(), UriKind.Absolute));
                         NewsFetcher.BaseAddress = ((WebClient)sender).BaseAddress;
@@ -289,7 +283,6 @@ namespace WorldNews
                     {
                         string CurrentRegionLink = IsolatedStore["CurrentRegionLink"].ToString();
                         string CurrentRegionWebsite = CurrentRegionLink.Substring(0, CurrentRegionLink.IndexOf("/", 7));
-                        string CurrentRegionWebsite2 = CurrentRegionLink.Substring(CurrentRegionLink.IndexOf("/", 7));
                         WebClient NewsFetcher = new WebClient();
                         NewsFetcher.DownloadStringAsync(new Uri(CurrentRegionWebsite + "/" + IsolatedStore["CacheNewsURL-" + id.ToString()].ToString(),UriKind.Absolute));
                         NewsFetcher.BaseAddress = ((WebClient)sender).BaseAddress;
@@ -303,7 +296,6 @@ namespace WorldNews
                         {
                             string CurrentRegionLink = IsolatedStore["CurrentRegionLink"].ToString();
                             string CurrentRegionWebsite = CurrentRegionLink.Substring(0, CurrentRegionLink.IndexOf("/", 7));
-                            string CurrentRegionWebsite2 = CurrentRegionLink.Substring(CurrentRegionLink.IndexOf("/", 7));
                             WebClient NewsFetcher = new WebClient();
                             NewsFetcher.DownloadStringAsync(new Uri(CurrentRegionWebsite + "/" + IsolatedStore["CacheNewsURL-" + id.ToString()].ToString(),UriKind.Absolute));
                             NewsFetcher.BaseAddress = ((WebClient)sender).BaseAddress;
@@ -361,7 +353,7 @@ namespace WorldNews
                     //ADD TITLE
                     TextBlock tb = new TextBlock();
                     tb.TextWrapping = TextWrapping.Wrap;
-                    tb.Text = IsolatedStore[("CacheNewsTitle-" + id.ToString())].ToString();
+                    tb.Text = IsolatedStore["CacheNewsTitle-" + id.ToString()].ToString();
                     tb.Padding = new Thickness(Convert.ToInt32(IsolatedStore["GlobalPadding"].ToString()));
                     if (id % 2 == 0)
                     {
@@ -376,9 +368,7 @@ namespace WorldNews
                     tcp.Children.Add(tb);
                     //ADD IMAGE
                     Image img = new Image();
-                    string imgfoundurl = "";
-                    if (imgfoundurl == "")
-                        imgfoundurl = IsolatedStore["CacheNewsImg-" + id.ToString()].ToString();
+                    string imgfoundurl = IsolatedStore["CacheNewsImg-" + id.ToString()].ToString();
                     if (imgfoundurl != "")
                     {
                         imgfoundurl = imgfoundurl.Substring(imgfoundurl.LastIndexOf("http://"));
