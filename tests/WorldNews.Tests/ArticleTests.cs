@@ -3,7 +3,7 @@ using Xunit;
 
 namespace WorldNews.Tests
 {
-    // Jobs 10, 11 (the trial limit), 12 and 13, against the news-site stand-in
+    // The article, the trial limit, sharing and the picture, against the news-site stand-in
     public class ArticleTests
     {
         // The headlines of the United States' World category

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace WorldNews.Tests
 {
-    // Jobs 1, 3, 4 and 5, and the ads of job 11, through the emulator as the start runs them
+    // The main page (start, text, sources, theme) and the ads, through the emulator as the start runs them
     public class MainPageTests
     {
         static IsolatedStorageSettings Settings

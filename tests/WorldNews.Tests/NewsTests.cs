@@ -61,7 +61,7 @@ namespace WorldNews.Tests
         }
     }
 
-    // Jobs 2, 6, 7, 8, 9 and 14
+    // The manual, a region, its headlines and their pages, and the crash report
     public class NewsTests
     {
         static IsolatedStorageSettings Settings
